@@ -47,6 +47,7 @@ namespace WpfHubLog
             InitializeComponent();
             Closed += MainWindow_Closed; ;
             GetNewBlankBar();
+            imgDynamic.Source = myBitmapImage;
 
         }
         public void Drawbar()
