@@ -66,8 +66,8 @@ namespace WpfHubLog
         /// Scans the chosen log byte by byte with a three-state parser. State 0 collects the time
         /// up to a comma, state 1 collects the group key up to a full stop, and state 2 collects
         /// the message up to a line feed. Lines whose message contains either search term get a
-        /// tick on the current group's bar. When the group key changes, the finished bar is frozen
-        /// into column 1 of the next grid row, with its key in column 0.
+        /// tick on the current group's bar. When the group key changes, or the data ends, the
+        /// finished bar is frozen into column 1 of the next grid row, with its key in column 0.
         /// </summary>
         private void buttonOpen_Click(object sender, RoutedEventArgs e)
         {
@@ -82,6 +82,12 @@ namespace WpfHubLog
 
             var Str1 = Search1.Text;
             var Str2 = Search2.Text;
+            // An empty box takes the other box's term, so that it does not match every line. With
+            // both boxes empty, every line still matches.
+            if (Str1 == "")
+                Str1 = Str2;
+            if (Str2 == "")
+                Str2 = Str1;
 
             // L is the number of bytes treated as valid, capped at the buffer size. It is not the
             // count that Read actually returned.
@@ -113,6 +119,13 @@ namespace WpfHubLog
 
                     // Get length of stream
                     L = Math.Min(stream.Length, Filebytes.Length);
+                    // A line feed is added after the data, so that a last line without one is
+                    // read too.
+                    if (L < Filebytes.Length)
+                    {
+                        Filebytes[L] = 10;
+                        L = L + 1;
+                    }
 
                     // The loop stops at the end of the data, or once endOfFile is set when the
                     // rows run out.
@@ -188,10 +201,11 @@ namespace WpfHubLog
                                             if (Tra.Contains(Search1.Text))
                                                 linetocolor = 1; // black
                                             // Tested after Search1, so a line matching both terms
-                                            // is coloured by Search2 (blue). linetocolor keeps its
-                                            // value from the previous match when neither test
-                                            // assigns it.
-                                            if (Tra.Contains(Search2.Text))
+                                            // is coloured by Search2 (blue). An empty Search2
+                                            // colours a line only when Search1 is empty too.
+                                            // linetocolor keeps its value from the previous match
+                                            // when neither test assigns it.
+                                            if (Tra.Contains(Search2.Text) && (Search2.Text != "" || Search1.Text == ""))
                                                 linetocolor = 2; // blue
                                             // A new group key closes the previous group. Its label
                                             // is OldMin, the key the bar was built under, not the
@@ -218,38 +232,37 @@ namespace WpfHubLog
 
                                                 if (Blank == 1)
                                                 {
-                                                    // A bar is placed only where a column-1 child
-                                                    // already exists in this row. The XAML supplies one
-                                                    // for rows 3 to 26, and Cleargridrows refills those
-                                                    // it finds. In a row without one, no bar is shown,
-                                                    // but the row still advances.
+                                                    // Any column-1 child already in this row is removed
+                                                    // first, so the bar doesn't sit on top of it. The
+                                                    // XAML supplies one for rows 3 to 26, and
+                                                    // Cleargridrows refills those it finds.
                                                     foreach (UIElement child in BigGrid.Children)
                                                     {
                                                         if (System.Windows.Controls.Grid.GetRow(child) == Row && System.Windows.Controls.Grid.GetColumn(child) == 1)
                                                         {
                                                             // Modifying Children while enumerating it would make
                                                             // the next MoveNext throw. The break straight after
-                                                            // the Add keeps this safe.
+                                                            // the Remove keeps this safe.
                                                             BigGrid.Children.Remove((UIElement)child);
-                                                            Image image1 = new Image();
-                                                            image1.Width = 1000;
-                                                            // The live bitmap is copied into a frozen
-                                                            // BitmapImage. WipeBar below can then reuse
-                                                            // myBitmapImage without changing the bar already on
-                                                            // screen.
-                                                            BitmapImage ai = ConvertWriteableBitmapToBitmapImage(myBitmapImage);
-                                                            image1.Source = ai;
-                                                            Grid.SetRow(image1, Row);
-                                                            Grid.SetColumn(image1, 1);
-                                                            BigGrid.Children.Add(image1);
-                                                            Blank = 0;
-                                                            // Blank is cleared and set again around the wipe, so
-                                                            // the top-of-loop reset does not fire again.
-                                                            WipeBar();
-                                                            Blank = 1;
                                                             break;
                                                         }
                                                     }
+                                                    Image image1 = new Image();
+                                                    image1.Width = 1000;
+                                                    // The live bitmap is copied into a frozen
+                                                    // BitmapImage. WipeBar below can then reuse
+                                                    // myBitmapImage without changing the bar already on
+                                                    // screen.
+                                                    BitmapImage ai = ConvertWriteableBitmapToBitmapImage(myBitmapImage);
+                                                    image1.Source = ai;
+                                                    Grid.SetRow(image1, Row);
+                                                    Grid.SetColumn(image1, 1);
+                                                    BigGrid.Children.Add(image1);
+                                                    Blank = 0;
+                                                    // Blank is cleared and set again around the wipe, so
+                                                    // the top-of-loop reset does not fire again.
+                                                    WipeBar();
+                                                    Blank = 1;
                                                     // Row advances only inside this branch. The bar for
                                                     // the current line is then drawn on the freshly
                                                     // wiped bitmap, so that line counts towards the new
@@ -287,9 +300,8 @@ namespace WpfHubLog
                                                 OldMin = Min;
                                             }
                                             First = 0;
-                                            // Hr must look like "H:M" or "H". An empty or
-                                            // non-numeric part makes int.Parse throw a
-                                            // FormatException out of this click handler.
+                                            // Hr must look like "H:M" or "H". A line whose
+                                            // time has no usable hour or minute gets no tick.
                                             if (linetocolor == 1)
                                                 DrawBlackLine(Hr);
                                             else
@@ -323,14 +335,37 @@ namespace WpfHubLog
                         }
 
                     }
+                    // No new key follows the last group, so its label and bar are placed once the
+                    // data ends.
+                    if (First == 0 && !endOfFile)
+                    {
+                        TextBlock txtblk = new TextBlock();
+                        txtblk.Text = OldMin;
+                        txtblk.FontSize = 14;
+                        txtblk.FontWeight = FontWeights.Bold;
+                        txtblk.Foreground = new SolidColorBrush(Colors.Black);
+                        txtblk.VerticalAlignment = VerticalAlignment.Center;
+                        txtblk.HorizontalAlignment = HorizontalAlignment.Center;
+                        Grid.SetRow(txtblk, Row);
+                        Grid.SetColumn(txtblk, 0);
+                        ClearCell(0, Row);
+                        BigGrid.Children.Add(txtblk);
+                        Image image1 = new Image();
+                        image1.Width = 1000;
+                        image1.Source = ConvertWriteableBitmapToBitmapImage(myBitmapImage);
+                        Grid.SetRow(image1, Row);
+                        Grid.SetColumn(image1, 1);
+                        ClearCell(1, Row);
+                        BigGrid.Children.Add(image1);
+                    }
                 }
             }
         }
         /// <summary>
         /// Blanks columns 0 and 1 of every row from 3 upward before a new scan. Each element found
         /// there is replaced by a single-space TextBlock in the same cell. Matching children are
-        /// first gathered into e1 to e27 and only then replaced, because the Children collection
-        /// can't be modified while it is being enumerated.
+        /// first gathered into e1 to e27, and any further ones into extra, and only then replaced,
+        /// because the Children collection can't be modified while it is being enumerated.
         /// </summary>
         public void Cleargridrows()
         {
@@ -373,6 +408,7 @@ namespace WpfHubLog
             UIElement e25 = null;
             UIElement e26 = null;
             UIElement e27 = null;
+            List<UIElement> extra = new List<UIElement>();
 
             int Count = 0;
 
@@ -517,6 +553,11 @@ namespace WpfHubLog
                         case 26:
                             {
                                 e27 = child;
+                                break;
+                            }
+                        default:
+                            {
+                                extra.Add(child);
                                 break;
                             }
                     }
@@ -675,6 +716,11 @@ namespace WpfHubLog
                             e0 = e27;
                             break;
                         }
+                    default:
+                        {
+                            e0 = extra[i - 27];
+                            break;
+                        }
                 }
                 Col = Grid.GetColumn(e0);
                 Row = Grid.GetRow(e0);
@@ -688,8 +734,9 @@ namespace WpfHubLog
             }
 
             // A second pass does the same for column 0, the group labels. It reuses e1 to e27,
-            // which still hold the column-1 elements until they are reassigned here.
+            // which still hold the column-1 elements until they are reassigned here, and extra.
             Count = 0;
+            extra.Clear();
             foreach (UIElement child in BigGrid.Children)
             {
                 if (System.Windows.Controls.Grid.GetRow(child) > 2 && System.Windows.Controls.Grid.GetColumn(child) == 0)
@@ -829,6 +876,11 @@ namespace WpfHubLog
                         case 26:
                             {
                                 e27 = child;
+                                break;
+                            }
+                        default:
+                            {
+                                extra.Add(child);
                                 break;
                             }
                     }
@@ -984,6 +1036,11 @@ namespace WpfHubLog
                     case 26:
                         {
                             e0 = e27;
+                            break;
+                        }
+                    default:
+                        {
+                            e0 = extra[i - 27];
                             break;
                         }
                 }
@@ -1188,20 +1245,25 @@ namespace WpfHubLog
             {
                 if (count == 0)
                 {
-                    minutes = minutes + int.Parse(tim) * 60;
+                    // A missing hour, or one past 23 as when a date runs into the time, gets no
+                    // tick.
+                    if (!int.TryParse(tim, out int hour) || hour > 23)
+                        return;
+                    minutes = minutes + hour * 60;
                     count = count + 1;
                 }
                 else if (count == 1)
                 {
-                    minutes = minutes + int.Parse(tim);
+                    if (!int.TryParse(tim, out int minute) || minute > 59)
+                        return;
+                    minutes = minutes + minute;
                     count = count + 1;
                     break;
                 }
             }
             // The position is minutes-since-midnight mapped onto 1001 px with integer division.
             // For example, 13:45 gives 825 minutes, and 1001 × 825 / 1440 = 573. At 23:59 the
-            // position is 1000, so the tick still fits in the 1008-px bitmap. Hours past about 24
-            // push the rectangle beyond the width, and WritePixels throws.
+            // position is 1000, so the tick still fits in the 1008-px bitmap.
             xpos = gridwidth * minutes / 1440;
             // The buffer holds 415 uints, and WritePixels needs 4 × 83 = 332 for a height of 83 at
             // a stride of 16 bytes. The 83rd row is zero, which sets that line of the bar to
@@ -1236,12 +1298,18 @@ namespace WpfHubLog
             {
                 if (count == 0)
                 {
-                    minutes = minutes + int.Parse(tim) * 60;
+                    // A missing hour, or one past 23 as when a date runs into the time, gets no
+                    // tick.
+                    if (!int.TryParse(tim, out int hour) || hour > 23)
+                        return;
+                    minutes = minutes + hour * 60;
                     count = count + 1;
                 }
                 else if (count == 1)
                 {
-                    minutes = minutes + int.Parse(tim);
+                    if (!int.TryParse(tim, out int minute) || minute > 59)
+                        return;
+                    minutes = minutes + minute;
                     count = count + 1;
                     break;
                 }
@@ -1337,6 +1405,12 @@ namespace WpfHubLog
             string Tra = "empty";
             var Str1 = Search1.Text;
             var Str2 = Search2.Text;
+            // An empty box takes the other box's term, so that it does not match every line. With
+            // both boxes empty, every line still matches.
+            if (Str1 == "")
+                Str1 = Str2;
+            if (Str2 == "")
+                Str2 = Str1;
   
             long L;
             long i = 0;
@@ -1363,6 +1437,13 @@ namespace WpfHubLog
 
                     // Get length of stream
                     L = Math.Min(stream.Length, filebytes.Length);
+                    // A line feed is added after the data, so that a last line without one is
+                    // read too.
+                    if (L < filebytes.Length)
+                    {
+                        filebytes[L] = 10;
+                        L = L + 1;
+                    }
                     while (i < L && !endOfFile)
                     {
                         if (Blank == 0)
@@ -1430,8 +1511,8 @@ namespace WpfHubLog
                                             Grid.SetRow(txtblk, Row);
                                             Grid.SetColumn(txtblk, 0);
 
-                                            // The label cell is always filled, even when the
-                                            // message cell below stays empty.
+                                            // Removes one existing child from the label cell
+                                            // first, as in buttonOpen_Click.
                                             ClearCell(0, Row);
                                             BigGrid.Children.Add(txtblk);
 
@@ -1445,9 +1526,8 @@ namespace WpfHubLog
                                             Grid.SetRow(txtblk1, Row);
                                             Grid.SetColumn(txtblk1, 1);
 
-                                            // The message replaces a column-1 child only when one
-                                            // already exists in this row. Rows with nothing in
-                                            // column 1 show the label with no text.
+                                            // The message replaces a column-1 child when one
+                                            // already exists in this row, and is added either way.
                                             foreach (UIElement child in BigGrid.Children)
                                             {
                                                 if (System.Windows.Controls.Grid.GetRow(child) == Row && System.Windows.Controls.Grid.GetColumn(child) == 1)
@@ -1460,10 +1540,10 @@ namespace WpfHubLog
                                                     BigGrid.Children.Remove((UIElement)child);
                                                     Grid.SetRow(txtblk1, Row);
                                                     Grid.SetColumn(txtblk1, 1);
-                                                    BigGrid.Children.Add(txtblk1);
                                                     break;
                                                 }
                                             }
+                                            BigGrid.Children.Add(txtblk1);
                                             Row = Row + 1;
                                             Tra = "";
                                             // The 41-row grid ends at row 40, so the scan stops
