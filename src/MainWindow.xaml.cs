@@ -45,7 +45,7 @@ namespace WpfHubLog
         public MainWindow()
         {
             InitializeComponent();
-            Closed += MainWindow_Closed; ;
+            Closed += MainWindow_Closed;
             GetNewBlankBar();
             imgDynamic.Source = myBitmapImage;
 
@@ -115,7 +115,7 @@ namespace WpfHubLog
                     // Seek to the beginning of the stream
                     stream.Seek(0, SeekOrigin.Begin);
                     // Read from the stream
-                    stream.Read(Filebytes, 0, 2000000);
+                    stream.Read(Filebytes, 0, Filebytes.Length);
 
                     // Get length of stream
                     L = Math.Min(stream.Length, Filebytes.Length);
@@ -147,7 +147,7 @@ namespace WpfHubLog
                             case 0:
                                 {
                                     // Read hour value
-                                    int ByteVal = System.Convert.ToInt32(Filebytes[i]);
+                                    int ByteVal = Filebytes[i];
                                     i++;
                                     // 44 is a comma, which ends the time field. In this state only
                                     // bytes 48 to 58 (the digits 0 to 9 and a colon) are kept, so
@@ -166,7 +166,7 @@ namespace WpfHubLog
                                 }
                             case 1:
                                 {
-                                    int ByteVal = System.Convert.ToInt32(Filebytes[i]);
+                                    int ByteVal = Filebytes[i];
                                     i++;
                                     // 46 is a full stop, which ends the group-key field. Every
                                     // other byte, including spaces, becomes part of the key.
@@ -187,7 +187,7 @@ namespace WpfHubLog
                             case 2:
                                 {
                                     // Read value
-                                    int ByteVal = System.Convert.ToInt32(Filebytes[i]);
+                                    int ByteVal = Filebytes[i];
                                     i++;
                                     // 10 is a line feed, which ends a record. A carriage return
                                     // before it stays at the end of Tra.
@@ -238,12 +238,12 @@ namespace WpfHubLog
                                                     // Cleargridrows refills those it finds.
                                                     foreach (UIElement child in BigGrid.Children)
                                                     {
-                                                        if (System.Windows.Controls.Grid.GetRow(child) == Row && System.Windows.Controls.Grid.GetColumn(child) == 1)
+                                                        if (Grid.GetRow(child) == Row && Grid.GetColumn(child) == 1)
                                                         {
                                                             // Modifying Children while enumerating it would make
                                                             // the next MoveNext throw. The break straight after
                                                             // the Remove keeps this safe.
-                                                            BigGrid.Children.Remove((UIElement)child);
+                                                            BigGrid.Children.Remove(child);
                                                             break;
                                                         }
                                                     }
@@ -253,8 +253,7 @@ namespace WpfHubLog
                                                     // BitmapImage. WipeBar below can then reuse
                                                     // myBitmapImage without changing the bar already on
                                                     // screen.
-                                                    BitmapImage ai = ConvertWriteableBitmapToBitmapImage(myBitmapImage);
-                                                    image1.Source = ai;
+                                                    image1.Source = ConvertWriteableBitmapToBitmapImage(myBitmapImage);
                                                     Grid.SetRow(image1, Row);
                                                     Grid.SetColumn(image1, 1);
                                                     BigGrid.Children.Add(image1);
@@ -308,7 +307,6 @@ namespace WpfHubLog
                                                 DrawBlueLine(Hr);
                                             Hr = "";
                                             Min = "";
-                                            Hr = "";
 
 
                                         }
@@ -416,7 +414,7 @@ namespace WpfHubLog
             {
                 // Only rows above 2 are touched, so the search boxes, the buttons and the images
                 // in rows 1 and 2 survive.
-                if (System.Windows.Controls.Grid.GetRow(child) > 2 && System.Windows.Controls.Grid.GetColumn(child) == 1)
+                if (Grid.GetRow(child) > 2 && Grid.GetColumn(child) == 1)
                 {
                     switch (Count)
                     {
@@ -739,7 +737,7 @@ namespace WpfHubLog
             extra.Clear();
             foreach (UIElement child in BigGrid.Children)
             {
-                if (System.Windows.Controls.Grid.GetRow(child) > 2 && System.Windows.Controls.Grid.GetColumn(child) == 0)
+                if (Grid.GetRow(child) > 2 && Grid.GetColumn(child) == 0)
                 {
                     switch (Count)
                     {
@@ -1086,12 +1084,12 @@ namespace WpfHubLog
 
             foreach (UIElement child in BigGrid.Children)
             {
-                if (System.Windows.Controls.Grid.GetRow(child) == x && System.Windows.Controls.Grid.GetColumn(child) == 0)
+                if (Grid.GetRow(child) == x && Grid.GetColumn(child) == 0)
                 {
                     ClearCell(0, x);
                     Grid.SetRow(txtblk, x);
                     Grid.SetColumn(txtblk, 0);
-                    BigGrid.Children.Remove((UIElement)child);
+                    BigGrid.Children.Remove(child);
                     BigGrid.Children.Add(txtblk);
                     x = x + 1;
                     break;
@@ -1100,12 +1098,12 @@ namespace WpfHubLog
             x = 3;
             foreach (UIElement child in BigGrid.Children)
             {
-                if (System.Windows.Controls.Grid.GetRow(child) == x && System.Windows.Controls.Grid.GetColumn(child) == 1)
+                if (Grid.GetRow(child) == x && Grid.GetColumn(child) == 1)
                 {
                     ClearCell(1, x);
                     Grid.SetRow(txtblk1, x);
                     Grid.SetColumn(txtblk1, 1);
-                    BigGrid.Children.Remove((UIElement)child);
+                    BigGrid.Children.Remove(child);
                     BigGrid.Children.Add(txtblk1);
                     x = x + 1;
                     break;
@@ -1235,7 +1233,6 @@ namespace WpfHubLog
             int width = 4;
             int height = 82;
             int gridwidth = 1001; 
-            time.Split(new char[] { }); // split on whitespace
             var times = time.Split(':');
             int count = 0;
             int minutes = 0;
@@ -1288,7 +1285,6 @@ namespace WpfHubLog
             int width = 4;
             int height = 82;
             int gridwidth = 1001;
-            time.Split(new char[] { }); // split on whitespace
             var times = time.Split(':');
             int count = 0;
             int minutes = 0;
@@ -1336,9 +1332,9 @@ namespace WpfHubLog
         {
             foreach (UIElement child in BigGrid.Children)
             {
-                if (System.Windows.Controls.Grid.GetRow(child) == y && System.Windows.Controls.Grid.GetColumn(child) == x)
+                if (Grid.GetRow(child) == y && Grid.GetColumn(child) == x)
                 {
-                    BigGrid.Children.Remove((UIElement)child);
+                    BigGrid.Children.Remove(child);
                     break;
                 }
             }
@@ -1397,7 +1393,7 @@ namespace WpfHubLog
         /// 40).
         /// </summary>
         private void LogAsText_Click(object sender, RoutedEventArgs e)
-               {
+        {
             // Only the first 2,000,000 bytes of the log are read here as well.
             byte[] filebytes = new byte[2000000];
             string Hr = "empty";
@@ -1433,7 +1429,7 @@ namespace WpfHubLog
                     // Seek to the beginning of the stream
                     stream.Seek(0, SeekOrigin.Begin);
                     // Read from the stream
-                    stream.Read(filebytes, 0, 2000000);
+                    stream.Read(filebytes, 0, filebytes.Length);
 
                     // Get length of stream
                     L = Math.Min(stream.Length, filebytes.Length);
@@ -1459,7 +1455,7 @@ namespace WpfHubLog
                             case 0:
                                 {
                                     // Read hour value
-                                    int ByteVal = System.Convert.ToInt32(filebytes[i]);
+                                    int ByteVal = filebytes[i];
                                     i++;
                                     // The delimiters are the same as in buttonOpen_Click: a comma
                                     // ends the time, a full stop ends the key, and a line feed
@@ -1478,7 +1474,7 @@ namespace WpfHubLog
                                 }
                             case 1:
                                 {
-                                    int ByteVal = System.Convert.ToInt32(filebytes[i]);
+                                    int ByteVal = filebytes[i];
                                     i++;
                                     if (ByteVal == 46)
                                     {
@@ -1495,7 +1491,7 @@ namespace WpfHubLog
                             case 2:
                                 {
                                     // Read value
-                                    int ByteVal = System.Convert.ToInt32(filebytes[i]);
+                                    int ByteVal = filebytes[i];
                                     i++;
                                     if (ByteVal == 10)
                                     {
@@ -1530,14 +1526,14 @@ namespace WpfHubLog
                                             // already exists in this row, and is added either way.
                                             foreach (UIElement child in BigGrid.Children)
                                             {
-                                                if (System.Windows.Controls.Grid.GetRow(child) == Row && System.Windows.Controls.Grid.GetColumn(child) == 1)
+                                                if (Grid.GetRow(child) == Row && Grid.GetColumn(child) == 1)
                                                 {
                                                     // Together with the Remove below, this can take out
                                                     // two children of the cell. The break that follows
                                                     // ends the enumeration before it can see the
                                                     // changes.
                                                     ClearCell(1, Row);
-                                                    BigGrid.Children.Remove((UIElement)child);
+                                                    BigGrid.Children.Remove(child);
                                                     Grid.SetRow(txtblk1, Row);
                                                     Grid.SetColumn(txtblk1, 1);
                                                     break;
@@ -1555,7 +1551,6 @@ namespace WpfHubLog
                                             }
                                             Hr = "";
                                             Min = "";
-                                            Hr = "";
                                         }
                                         Hr = "";
                                         Min = "";
