@@ -74,11 +74,11 @@ namespace WpfHubLog
             // Only the first 2,000,000 bytes are ever examined. Anything past that in a larger
             // file is ignored.
             byte[] Filebytes = new byte[2000000];
-            string Hr = "empty";
-            string Min = "empty";
-            string OldMin = "empty";
+            string Time = "empty";
+            string Key = "empty";
+            string OldKey = "empty";
 
-            string Tra = "empty";
+            string Message = "empty";
 
             var Str1 = Search1.Text;
             var Str2 = Search2.Text;
@@ -135,9 +135,9 @@ namespace WpfHubLog
                         // strings and starts from a clean bar.
                         if (Blank == 0)
                         {
-                            Min = "";
-                            Hr = "";
-                            Tra = "";
+                            Key = "";
+                            Time = "";
+                            Message = "";
                             WipeBar();
                             Blank = 1;
                         }
@@ -146,7 +146,7 @@ namespace WpfHubLog
                         {
                             case 0:
                                 {
-                                    // Read hour value
+                                    // Read the time
                                     int ByteVal = Filebytes[i];
                                     i++;
                                     // 44 is a comma, which ends the time field. In this state only
@@ -159,7 +159,7 @@ namespace WpfHubLog
                                     else if (ByteVal > 47 && ByteVal < 59)
                                     {
                                         char ch = (char)ByteVal;
-                                        Hr = Hr + ch;
+                                        Time = Time + ch;
                                     }
 
                                     break;
@@ -179,7 +179,7 @@ namespace WpfHubLog
                                         // Each byte is cast straight to a char, so multi-byte
                                         // UTF-8 text shows up as one char per byte.
                                         char ch = (char)ByteVal;
-                                        Min = Min + ch;
+                                        Key = Key + ch;
                                     }
 
                                     break;
@@ -190,30 +190,30 @@ namespace WpfHubLog
                                     int ByteVal = Filebytes[i];
                                     i++;
                                     // 10 is a line feed, which ends a record. A carriage return
-                                    // before it stays at the end of Tra.
+                                    // before it stays at the end of Message.
                                     if (ByteVal == 10)
                                     {
                                         // Str1 and Str2 are read once, before the dialog opens, so
                                         // edits to the boxes during the scan don't affect the
                                         // match.
-                                        if (Tra.Contains(Str1) || Tra.Contains(Str2))
+                                        if (Message.Contains(Str1) || Message.Contains(Str2))
                                         {
-                                            if (Tra.Contains(Search1.Text))
+                                            if (Message.Contains(Search1.Text))
                                                 linetocolor = 1; // black
                                             // Tested after Search1, so a line matching both terms
                                             // is coloured by Search2 (blue). An empty Search2
                                             // colours a line only when Search1 is empty too.
                                             // linetocolor keeps its value from the previous match
                                             // when neither test assigns it.
-                                            if (Tra.Contains(Search2.Text) && (Search2.Text != "" || Search1.Text == ""))
+                                            if (Message.Contains(Search2.Text) && (Search2.Text != "" || Search1.Text == ""))
                                                 linetocolor = 2; // blue
                                             // A new group key closes the previous group. Its label
-                                            // is OldMin, the key the bar was built under, not the
-                                            // new Min.
-                                            if (String.Compare(Min, OldMin) != 0 && First == 0)
+                                            // is OldKey, the key the bar was built under, not the
+                                            // new Key.
+                                            if (String.Compare(Key, OldKey) != 0 && First == 0)
                                             {
                                                 TextBlock txtblk = new TextBlock();
-                                                txtblk.Text = OldMin;
+                                                txtblk.Text = OldKey;
                                                 txtblk.FontSize = 14;
                                                 txtblk.FontWeight = FontWeights.Bold;
                                                 txtblk.Foreground = new SolidColorBrush(Colors.Black);
@@ -228,7 +228,7 @@ namespace WpfHubLog
                                                 ClearCell(0, Row);
                                                 BigGrid.Children.Add(txtblk);
 
-                                                OldMin = Min;
+                                                OldKey = Key;
 
                                                 if (Blank == 1)
                                                 {
@@ -267,7 +267,7 @@ namespace WpfHubLog
                                                     // wiped bitmap, so that line counts towards the new
                                                     // group, not the closed one.
                                                     Row = Row + 1;
-                                                    Tra = "";
+                                                    Message = "";
                                                     if (Row > 40)
                                                     {
                                                         endOfFile = true;
@@ -277,7 +277,7 @@ namespace WpfHubLog
                                                         break;
                                                     }
                                                 }
-                                                OldMin = Min;
+                                                OldKey = Key;
                                             }
                                             // The first matching line has no previous group to
                                             // close, so it only writes its own key as the label
@@ -286,7 +286,7 @@ namespace WpfHubLog
                                             {
                                                 First = 0;
                                                 TextBlock txtblk = new TextBlock();
-                                                txtblk.Text = Min;
+                                                txtblk.Text = Key;
                                                 txtblk.FontSize = 14;
                                                 txtblk.FontWeight = FontWeights.Bold;
                                                 txtblk.Foreground = new SolidColorBrush(Colors.Black);
@@ -296,17 +296,17 @@ namespace WpfHubLog
                                                 Grid.SetColumn(txtblk, 0);
                                                 ClearCell(0, Row);
                                                 BigGrid.Children.Add(txtblk);
-                                                OldMin = Min;
+                                                OldKey = Key;
                                             }
                                             First = 0;
-                                            // Hr must look like "H:M" or "H". A line whose
+                                            // Time must look like "H:M" or "H". A line whose
                                             // time has no usable hour or minute gets no tick.
                                             if (linetocolor == 1)
-                                                DrawBlackLine(Hr);
+                                                DrawBlackLine(Time);
                                             else
-                                                DrawBlueLine(Hr);
-                                            Hr = "";
-                                            Min = "";
+                                                DrawBlueLine(Time);
+                                            Time = "";
+                                            Key = "";
 
 
                                         }
@@ -317,15 +317,15 @@ namespace WpfHubLog
                                         // and returns to reading a time. A line with no comma or
                                         // full stop therefore runs into the following lines until
                                         // those delimiters appear.
-                                        Min = "";
-                                        Hr = "";
-                                        Tra = "";
+                                        Key = "";
+                                        Time = "";
+                                        Message = "";
                                         state = 0;
                                     }
                                     else
                                     {
                                         char ch = (char)ByteVal;
-                                        Tra = Tra + ch;
+                                        Message = Message + ch;
                                     }
 
                                     break;
@@ -338,7 +338,7 @@ namespace WpfHubLog
                     if (First == 0 && !endOfFile)
                     {
                         TextBlock txtblk = new TextBlock();
-                        txtblk.Text = OldMin;
+                        txtblk.Text = OldKey;
                         txtblk.FontSize = 14;
                         txtblk.FontWeight = FontWeights.Bold;
                         txtblk.Foreground = new SolidColorBrush(Colors.Black);
@@ -1396,9 +1396,9 @@ namespace WpfHubLog
         {
             // Only the first 2,000,000 bytes of the log are read here as well.
             byte[] filebytes = new byte[2000000];
-            string Hr = "empty";
-            string Min = "empty";
-            string Tra = "empty";
+            string Time = "empty";
+            string Key = "empty";
+            string Message = "empty";
             var Str1 = Search1.Text;
             var Str2 = Search2.Text;
             // An empty box takes the other box's term, so that it does not match every line. With
@@ -1444,9 +1444,9 @@ namespace WpfHubLog
                     {
                         if (Blank == 0)
                         {
-                            Min = "";
-                            Hr = "";
-                            Tra = "";
+                            Key = "";
+                            Time = "";
+                            Message = "";
                             Blank = 1;
                         }
 
@@ -1454,7 +1454,7 @@ namespace WpfHubLog
                         {
                             case 0:
                                 {
-                                    // Read hour value
+                                    // Read the time
                                     int ByteVal = filebytes[i];
                                     i++;
                                     // The delimiters are the same as in buttonOpen_Click: a comma
@@ -1467,7 +1467,7 @@ namespace WpfHubLog
                                     else if (ByteVal > 47 && ByteVal < 59)
                                     {
                                         char ch = (char)ByteVal;
-                                        Hr = Hr + ch;
+                                        Time = Time + ch;
                                     }
 
                                     break;
@@ -1483,7 +1483,7 @@ namespace WpfHubLog
                                     else
                                     {
                                         char ch = (char)ByteVal;
-                                        Min = Min + ch;
+                                        Key = Key + ch;
                                     }
 
                                     break;
@@ -1495,10 +1495,10 @@ namespace WpfHubLog
                                     i++;
                                     if (ByteVal == 10)
                                     {
-                                        if (Tra.Contains(Str1) || Tra.Contains(Str2))
+                                        if (Message.Contains(Str1) || Message.Contains(Str2))
                                         {
                                             TextBlock txtblk = new TextBlock();
-                                            txtblk.Text = Min + " " + Hr;
+                                            txtblk.Text = Key + " " + Time;
                                             txtblk.FontSize = 14;
                                             txtblk.FontWeight = FontWeights.Bold;
                                             txtblk.Foreground = new SolidColorBrush(Colors.Black);
@@ -1513,7 +1513,7 @@ namespace WpfHubLog
                                             BigGrid.Children.Add(txtblk);
 
                                             TextBlock txtblk1 = new TextBlock();
-                                            txtblk1.Text = Tra;
+                                            txtblk1.Text = Message;
                                             txtblk1.FontSize = 14;
                                             txtblk1.FontWeight = FontWeights.Bold;
                                             txtblk1.Foreground = new SolidColorBrush(Colors.Black);
@@ -1541,7 +1541,7 @@ namespace WpfHubLog
                                             }
                                             BigGrid.Children.Add(txtblk1);
                                             Row = Row + 1;
-                                            Tra = "";
+                                            Message = "";
                                             // The 41-row grid ends at row 40, so the scan stops
                                             // once it is full.
                                             if (Row > 40)
@@ -1549,18 +1549,18 @@ namespace WpfHubLog
                                                 endOfFile = true;
                                                 break;
                                             }
-                                            Hr = "";
-                                            Min = "";
+                                            Time = "";
+                                            Key = "";
                                         }
-                                        Hr = "";
-                                        Min = "";
-                                        Tra = "";
+                                        Time = "";
+                                        Key = "";
+                                        Message = "";
                                         state = 0;
                                     }
                                     else
                                     {
                                         char ch = (char)ByteVal;
-                                        Tra = Tra + ch;
+                                        Message = Message + ch;
                                     }
 
                                     break;
