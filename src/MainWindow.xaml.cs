@@ -101,7 +101,7 @@ namespace WpfHubLog
             int Row = 3;
             int Blank = 0;
             int linetocolor = 0;
-            bool endOfFile = false;
+            bool gridFull = false;
             // clear the screen
             Tmpstr = "";
             Row = 3;
@@ -127,9 +127,9 @@ namespace WpfHubLog
                         L = L + 1;
                     }
 
-                    // The loop stops at the end of the data, or once endOfFile is set when the
+                    // The loop stops at the end of the data, or once gridFull is set when the
                     // rows run out.
-                    while (i < L && !endOfFile)
+                    while (i < L && !gridFull)
                     {
                         // Runs once on the first pass. It resets the "empty" placeholders to empty
                         // strings and starts from a clean bar.
@@ -201,12 +201,12 @@ namespace WpfHubLog
                                             if (Message.Contains(Search1.Text))
                                                 linetocolor = 1; // black
                                             // Tested after Search1, so a line matching both terms
-                                            // is coloured by Search2 (blue). An empty Search2
+                                            // is coloured by Search2 (violet). An empty Search2
                                             // colours a line only when Search1 is empty too.
                                             // linetocolor keeps its value from the previous match
                                             // when neither test assigns it.
                                             if (Message.Contains(Search2.Text) && (Search2.Text != "" || Search1.Text == ""))
-                                                linetocolor = 2; // blue
+                                                linetocolor = 2; // violet
                                             // A new group key closes the previous group. Its label
                                             // is OldKey, the key the bar was built under, not the
                                             // new Key.
@@ -270,9 +270,9 @@ namespace WpfHubLog
                                                     Message = "";
                                                     if (Row > 40)
                                                     {
-                                                        endOfFile = true;
+                                                        gridFull = true;
                                                         // This break leaves only the foreach-free block and
-                                                        // the switch case. endOfFile is what actually ends
+                                                        // the switch case. gridFull is what actually ends
                                                         // the while loop.
                                                         break;
                                                     }
@@ -304,7 +304,7 @@ namespace WpfHubLog
                                             if (linetocolor == 1)
                                                 DrawBlackLine(Time);
                                             else
-                                                DrawBlueLine(Time);
+                                                DrawVioletLine(Time);
                                             Time = "";
                                             Key = "";
 
@@ -335,7 +335,7 @@ namespace WpfHubLog
                     }
                     // No new key follows the last group, so its label and bar are placed once the
                     // data ends.
-                    if (First == 0 && !endOfFile)
+                    if (First == 0 && !gridFull)
                     {
                         TextBlock txtblk = new TextBlock();
                         txtblk.Text = OldKey;
@@ -1143,7 +1143,7 @@ namespace WpfHubLog
         }
         /// <summary>
         /// Creates the 1008 × 83 bar that the tick drawers write into. The constructor calls this
-        /// before any drawing, because DrawBlueLine and DrawBlackLine assume myBitmapImage exists.
+        /// before any drawing, because DrawVioletLine and DrawBlackLine assume myBitmapImage exists.
         /// The width gives 42 px per hour (24 × 42 = 1008).
         /// </summary>
         public void GetNewBlankBar()
@@ -1228,7 +1228,7 @@ namespace WpfHubLog
         /// Draws a 4-pixel-wide violet tick at the position of the time of day. Only the first two
         /// colon-separated parts are used, as hours and minutes, so any seconds are ignored.
         /// </summary>
-        public void DrawBlueLine(string time)
+        public void DrawVioletLine(string time)
         {
             int width = 4;
             int height = 82;
@@ -1278,7 +1278,7 @@ namespace WpfHubLog
 
         }
         /// <summary>
-        /// The same as DrawBlueLine, but in opaque black.
+        /// The same as DrawVioletLine, but in opaque black.
         /// </summary>
         public void DrawBlackLine(string time)
         {
@@ -1357,7 +1357,7 @@ namespace WpfHubLog
         /// Opens a fixed web address in the default handler through the shell. Errors are reported
         /// in a message box, not thrown.
         /// </summary>
-        public void DeleteAllTempFiles()
+        public void OpenHelpPage()
         {
             var url = "https://site-owner.example/filecab/general-9";
             try
@@ -1380,7 +1380,7 @@ namespace WpfHubLog
 
         private void buttonClrTmp_Click(object sender, RoutedEventArgs e)
         {
-            DeleteAllTempFiles();
+            OpenHelpPage();
         }
 
         private void MainWindow_Closed(object sender, EventArgs e)
@@ -1414,7 +1414,7 @@ namespace WpfHubLog
             int state = 0;
             int Row = 3;
             int Blank = 0;
-            bool endOfFile = false;
+            bool gridFull = false;
 
             // clear the screen
             Tmpstr = "";
@@ -1440,7 +1440,7 @@ namespace WpfHubLog
                         filebytes[L] = 10;
                         L = L + 1;
                     }
-                    while (i < L && !endOfFile)
+                    while (i < L && !gridFull)
                     {
                         if (Blank == 0)
                         {
@@ -1546,7 +1546,7 @@ namespace WpfHubLog
                                             // once it is full.
                                             if (Row > 40)
                                             {
-                                                endOfFile = true;
+                                                gridFull = true;
                                                 break;
                                             }
                                             Time = "";
